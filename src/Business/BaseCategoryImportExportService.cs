@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using GALREVAN.Framework.Models;
 using System.Threading.Tasks;
 using GALREVAN.Framework.Constants;
 using Microsoft.AspNetCore.Http;

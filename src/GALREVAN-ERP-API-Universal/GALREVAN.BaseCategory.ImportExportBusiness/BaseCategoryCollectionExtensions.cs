@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using GALREVAN.Framework.Common.Configs;
+using GALREVAN.BaseCategory.Business;
 using Syncfusion.Licensing;
 
 // ReSharper disable once CheckNamespace
@@ -23,6 +24,7 @@ namespace GALREVAN.BaseCategory.ImportExportBusiness
 
             SyncfusionLicenseProvider.RegisterLicense("YOUR_SYNCFUSION_LICENSE_KEY");
 
+            services.AddSingleton<IBaseCategoryService, BaseCategoryService>();
             services.AddScoped<IBaseCategoryImportExportService, BaseCategoryImportExportService>();
             return services;
         }
