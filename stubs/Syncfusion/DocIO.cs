@@ -104,15 +104,15 @@ namespace Syncfusion.DocIO.DLS
     {
         private readonly XWPFDocument _document;
         private readonly List<IBodyElement> _elements;
+        private WPageSetup _pageSetup;
 
         internal WSection(XWPFDocument document, List<IBodyElement> elements)
         {
             _document = document;
             _elements = elements;
-            PageSetup = new WPageSetup(document);
         }
 
-        public WPageSetup PageSetup { get; }
+        public WPageSetup PageSetup => _pageSetup ??= new WPageSetup(_document);
 
         public IWTable AddTable() => new WTable(_document, _elements);
 
@@ -134,7 +134,6 @@ namespace Syncfusion.DocIO.DLS
     public class WPageSetup
     {
         private readonly CT_SectPr _sectPr;
-        private PageOrientation _orientation;
 
         internal WPageSetup(XWPFDocument document)
         {
@@ -148,10 +147,9 @@ namespace Syncfusion.DocIO.DLS
 
         public PageOrientation Orientation
         {
-            get => _orientation;
+            get => _sectPr.pgSz.orient == ST_PageOrientation.landscape ? PageOrientation.Landscape : PageOrientation.Portrait;
             set
             {
-                _orientation = value;
                 var size = _sectPr.pgSz;
                 var longSide = Math.Max(size.w, size.h);
                 var shortSide = Math.Min(size.w, size.h);
