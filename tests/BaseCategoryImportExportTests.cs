@@ -82,6 +82,7 @@ public class BaseCategoryImportExportTests
             new object[] { "VIP", "", "", "Trùng", "", "" }), _webRoot, "CUSTOMER_GROUP");
 
         Assert.Equal(2, result.TotalRecords);
+        Assert.True(result.ValidTemplate);
         Assert.Equal("GOLD", Assert.Single(result.BaseCategories).Code);
         var stored = await _categories.ListAllAsync(_applicationId, "CUSTOMER_GROUP");
         Assert.Equal(2, stored.Count);

@@ -511,6 +511,7 @@ public class BaseCategoryImportExportService : IBaseCategoryImportExportService
             {
                 BaseCategories = resultValidate.ListBaseCategoryValid,
                 TotalRecords = resultValidate.TotalRecords,
+                ValidTemplate = resultValidate.ValidTemplate,
             };
         }
 
