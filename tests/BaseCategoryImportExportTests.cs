@@ -146,7 +146,7 @@ public class BaseCategoryImportExportTests
     [Fact]
     public async Task CsvExportThenImport_RebuildsIdsAndParentsInOtherApplication()
     {
-        var parent = new BaseCategoryEntity { Alias = "P", Name = "Cha", Type = "PRODUCT_GROUP" };
+        var parent = new BaseCategoryEntity { Alias = "P", Name = "Cha; gốc\nmới", Type = "PRODUCT_GROUP" };
         await _categories.AddAsync(_applicationId, "PRODUCT_GROUP", new List<BaseCategoryEntity> { parent }, Guid.Empty);
         await _categories.AddAsync(_applicationId, "PRODUCT_GROUP", Enumerable.Range(0, 100)
             .Select(i => new BaseCategoryEntity { Alias = "C" + i, Name = "Con " + i, Type = "PRODUCT_GROUP", ParentId = parent.Id })
@@ -154,15 +154,19 @@ public class BaseCategoryImportExportTests
 
         await _importExport.ExportCsvCategories(_applicationId, "PRODUCT_GROUP", _webRoot, "groups.csv");
         var lines = File.ReadAllLines(Path.Combine(_webRoot, "groups.csv"));
-        Assert.Equal(102, lines.Length);
+        Assert.Equal(103, lines.Length);
         Assert.Single(lines, x => x.StartsWith("Id;"));
 
         var otherApplicationId = Guid.NewGuid();
+        var existing = new BaseCategoryEntity { Alias = "P", Name = "Cha cũ", Type = "PRODUCT_GROUP" };
+        await _categories.AddAsync(otherApplicationId, "PRODUCT_GROUP", new List<BaseCategoryEntity> { existing }, Guid.Empty);
         await _importExport.ImportCsvCategories(otherApplicationId, Path.Combine(_webRoot, "groups.csv"));
         var imported = await _categories.ListAllAsync(otherApplicationId, "PRODUCT_GROUP");
         Assert.Equal(101, imported.Count);
         var newParent = Assert.Single(imported, x => x.Code == "P");
         Assert.NotEqual(parent.Id, newParent.Id);
+        Assert.Equal(existing.Id, newParent.Id);
+        Assert.Equal(parent.Name, newParent.Name);
         Assert.All(imported.Where(x => x != newParent), x => Assert.Equal(newParent.Id, x.ParentId));
     }
 
@@ -193,8 +197,10 @@ public class BaseCategoryImportExportTests
         var bytes = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "TemplateWord.docx"));
         var upload = new FormFile(new MemoryStream(bytes), 0, bytes.Length, "file", "upload.docx");
 
+        var sameName = new FormFile(new MemoryStream(new byte[] { 1 }), 0, 1, "file", "upload.docx");
         var path = WordFileHandler.GetPathByFile(upload);
         using (var handler = new WordFileHandler(path, upload))
+        using (new WordFileHandler(WordFileHandler.GetPathByFile(sameName), sameName))
         {
             handler.DefaultConfigureWord();
             Assert.NotNull(handler.GetDocument());
@@ -202,6 +208,18 @@ public class BaseCategoryImportExportTests
 
         Assert.Equal("Import", Path.GetFileName(Path.GetDirectoryName(path)));
         Assert.Equal(bytes, File.ReadAllBytes(path));
+
+        using (var handler = new WordFileHandler(path, FileMode.Open))
+        {
+            handler.DefaultConfigureWord();
+            handler.SaveFileStream();
+        }
+
+        using (var saved = File.OpenRead(path))
+        {
+            Assert.StartsWith("Created with an unlicensed copy", new XWPFDocument(saved).Paragraphs[0].Text);
+        }
+
         Assert.Throws<FileLoadException>(() => WordFileHandler.GetPathByFile(new FormFile(new MemoryStream(), 0, 0, "file", "empty.docx")));
     }
 }

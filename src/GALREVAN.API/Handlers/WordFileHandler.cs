@@ -36,6 +36,7 @@ namespace GALREVAN.BaseCategory.ImportExportBusiness.Handler
 
         public void SaveFileStream()
         {
+            FileStream.SetLength(0);
             WordDocument.Save(FileStream, Syncfusion.DocIO.FormatType.Docx);
         }
         public void DefaultConfigureWord()
@@ -85,7 +86,7 @@ namespace GALREVAN.BaseCategory.ImportExportBusiness.Handler
                 folderFullPath += Path.DirectorySeparatorChar;
             }
 
-            var filePath = Path.GetFullPath(Path.Combine(folderFullPath, fileName));
+            var filePath = Path.GetFullPath(Path.Combine(folderFullPath, $"{Guid.NewGuid()}_{fileName}"));
             if (!filePath.StartsWith(folderFullPath, StringComparison.Ordinal))
             {
                 throw new FileLoadException("File Upload Error");

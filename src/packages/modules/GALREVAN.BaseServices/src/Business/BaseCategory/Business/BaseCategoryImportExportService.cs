@@ -62,7 +62,7 @@ public class BaseCategoryImportExportService : IBaseCategoryImportExportService
         {
             string extension = Path.GetExtension(file.FileName).ToLower();
             string fileName = Path.GetFileName(file.FileName);
-            string fullPath = Path.Combine(folderPath, fileName);
+            string fullPath = Path.Combine(folderPath, $"{Guid.NewGuid()}_{fileName}");
             using (FileStream stream = new FileStream(fullPath, FileMode.Create))
             {
                 file.CopyTo(stream);
@@ -636,6 +636,7 @@ public class BaseCategoryImportExportService : IBaseCategoryImportExportService
                     DisplayName = fields[3],
                     Type = fields[4],
                     Code = fields[5],
+                    Alias = fields[6],
                     CompletePath = fields[7],
                     CompleteCode = fields[8],
                     CompleteName = fields[9],
@@ -665,7 +666,7 @@ public class BaseCategoryImportExportService : IBaseCategoryImportExportService
         var csvConfig = new CsvConfiguration(CultureInfo.InvariantCulture)
         {
             HasHeaderRecord = !File.Exists(filePath),
-            ShouldQuote = args => false,
+            ShouldQuote = args => ConfigurationFunctions.ShouldQuote(args),
             Delimiter = ";",
         };
 
@@ -687,6 +688,11 @@ public class BaseCategoryImportExportService : IBaseCategoryImportExportService
             var existed = await _categoryService.FindByAliasAsync(applicationId, baseCategoryEntity.Type, baseCategoryEntity.Alias);
             if (existed != null)
             {
+                if (parentIdsDict.ContainsKey(baseCategoryEntity.Id))
+                {
+                    parentIdsDict[baseCategoryEntity.Id] = existed.Id;
+                }
+
                 baseCategoryEntity.Id = existed.Id;
                 continue;
             }
@@ -722,7 +728,7 @@ public class BaseCategoryImportExportService : IBaseCategoryImportExportService
     public async Task<MemoryStream> ExportWordCategories(Guid applicationId, string type, BaseCategoryQueryModel queryModel, string rootPath)
     {
         var templateFile = Path.Combine(rootPath, "TemplateWord.docx");
-        var virtualFile = Path.Combine(rootPath, "Virtual_TemplateWord.docx");
+        var virtualFile = Path.Combine(rootPath, $"Virtual_{Guid.NewGuid()}_TemplateWord.docx");
         var pageResult = await _categoryService.GetAllAsync(applicationId, type, queryModel);
         WordFileHandler handler = null;
         try
